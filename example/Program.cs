@@ -28,9 +28,7 @@ public sealed class Host {
     private static MonsterSpawner.Wave Wave(string name, bool boss = false, bool miniBoss = false) =>
         new MonsterSpawner.Wave { monster = new Monster { name = name, boss = boss, miniBoss = miniBoss } };
 
-    /// <summary>
-    /// Loads the plugin as BepInEx does: its constructor reads the config file, then Awake runs.
-    /// </summary>
+    // As BepInEx does: the constructor reads the config file, then Awake runs.
     public void Load() { plugin = MonoBehaviour.Create<Plugin>(); }
 
     public void Step(Func<bool> done) {

@@ -1,4 +1,5 @@
-// Stand-in for BepInEx 5: the plugin attribute, the plugin base class, its log and its config file.
+// Stand-in for BepInEx 5: the plugin attribute, the plugin base class, its log and config file, and
+// HarmonyX's Harmony.UnpatchSelf, which BepInEx ships and the Lib.Harmony package lacks.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -8,6 +9,12 @@ using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+
+namespace HarmonyLib {
+    public static class HarmonyX {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
 
 namespace BepInEx {
     [AttributeUsage(AttributeTargets.Class)]
@@ -38,9 +45,7 @@ namespace BepInEx.Logging {
 }
 
 namespace BepInEx.Configuration {
-    /// <summary>
-    /// Reads "key = value" lines under "[section]" headers; every Bind writes all bound entries back.
-    /// </summary>
+    // Reads "key = value" lines under "[section]" headers; every Bind writes all bound entries back.
     public sealed class ConfigFile {
         private readonly string path;
         private readonly Dictionary<(string, string), string> read = new Dictionary<(string, string), string>();
@@ -51,8 +56,8 @@ namespace BepInEx.Configuration {
             var section = "";
             foreach (var line in File.Exists(path) ? File.ReadAllLines(path) : new string[0]) {
                 var parts = line.Trim().Split('=', 2);
-                if (line.Trim().StartsWith("[")) { section = line.Trim().Trim('[', ']'); }
-                else if (parts.Length == 2 && !line.Trim().StartsWith("#")) { read[(section, parts[0].Trim())] = parts[1].Trim(); }
+                if (line.Trim().StartsWith('[')) { section = line.Trim().Trim('[', ']'); }
+                else if (parts.Length == 2 && !parts[0].StartsWith('#')) { read[(section, parts[0].Trim())] = parts[1].Trim(); }
             }
         }
 
@@ -66,22 +71,21 @@ namespace BepInEx.Configuration {
             bound.Add((section, $"# {description.Description}\n{key} = {value}\n"));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, bound.GroupBy(e => e.Section).SelectMany(g => g.Select(e => e.Text).Prepend($"[{g.Key}]")));
-            return new ConfigEntry<T>(value);
+            return new ConfigEntry<T> { Value = value };
         }
     }
 
     public sealed class ConfigEntry<T> {
-        internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; }
+        public T Value { get; internal set; }
     }
 
     public sealed class ConfigDescription {
+        public readonly string Description;
+        public readonly AcceptableValueBase AcceptableValues;
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) {
             Description = description;
             AcceptableValues = acceptableValues;
         }
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class AcceptableValueBase {

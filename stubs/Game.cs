@@ -2,7 +2,6 @@
 // player would see.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using SuperFantasyKingdom.Spawner;
 using UnityEngine;
 
@@ -34,23 +33,13 @@ namespace SuperFantasyKingdom {
             ChangeState(GameState.DAY);
             OnGameInit?.Invoke();
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ChangeState(GameState next) {
-            state = next;
-            phaseStart = Time.time;
+            (state, phaseStart) = (next, Time.time);
             Screen.Print($"{next} of day {DaytimeManager.Instance.day}");
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void EndDay() {
-            Screen.Print("The kingdom goes to the tavern");
-            ChangeState(GameState.NIGHT);
-        }
+        public void EndDay() { Screen.Print("The kingdom goes to the tavern"); ChangeState(GameState.NIGHT); }
         public bool IsGameOver() => over;
-        public void GameOver() {
-            over = true;
-            Screen.Print("Game over");
-            OnGameOver?.Invoke();
-        }
+        public void GameOver() { over = true; Screen.Print("Game over"); OnGameOver?.Invoke(); }
     }
 
     public class DaytimeManager : MonoBehaviour {
@@ -71,9 +60,7 @@ namespace SuperFantasyKingdom {
             if (game.IsGameOver()) { return; }
             // The tavern prompt: an evening with nothing left to spawn and no enemy alive ends at once.
             if (IsEvening() && MonsterSpawner.Instance.GetMonstersToSpawn() == 0 &&
-                CombatManager.Instance.CurrentMonstersAmount() == 0) {
-                game.EndDay();
-            }
+                CombatManager.Instance.CurrentMonstersAmount() == 0) { game.EndDay(); }
             if (Time.time - game.phaseStart >= phaseLength[(int)game.state]) { SwitchState(); }
         }
 
@@ -96,10 +83,7 @@ namespace SuperFantasyKingdom {
         }
     }
 
-    /// <summary>
-    /// The kingdom's defence: beats one living enemy each time Beat seconds have passed since the
-    /// last one was beaten or the field was empty.
-    /// </summary>
+    // The kingdom's defence: beats one enemy Beat seconds after the last one or after the field was empty.
     public class CombatManager : MonoBehaviour {
         private const float Beat = 1.5f;
         public static CombatManager Instance;
@@ -148,18 +132,14 @@ namespace SuperFantasyKingdom.Spawner {
         private int m_MinMonstersToSpawn, toSpawn;
         private float nextSpawn;
 
-        public class Wave {
-            public Monster monster;
-        }
+        public class Wave { public Monster monster; }
 
         private void Awake() { Instance = this; }
         public int GetCurrentDifficulty() => DaytimeManager.Instance.CurrentDay();
         public int GetMonstersToSpawn() => toSpawn;
         internal void StartWave(int day) { m_MinMonstersToSpawn = toSpawn = 3 + day; }
 
-        /// <summary>
-        /// Spawns the evening's wave half a second apart from the wave of the current difficulty.
-        /// </summary>
+        // Spawns the evening's wave half a second apart, from the wave of the current difficulty.
         private void Update() {
             if (toSpawn == 0 || !DaytimeManager.Instance.IsEvening() || Time.time < nextSpawn) { return; }
             toSpawn--;

@@ -44,10 +44,7 @@ public class RectTransform : Transform {
     public Vector2 anchoredPosition;
 }
 
-/// <summary>
-/// Create calls Awake, Frame advances the time and calls every live behaviour's Update, Destroy
-/// calls OnDestroy.
-/// </summary>
+// Create calls Awake; Frame advances the time and calls each live Update; Destroy calls OnDestroy.
 public class MonoBehaviour {
     private static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
 
