@@ -131,7 +131,7 @@ public sealed class Plugin : BaseUnityPlugin {
         var zone = CombatManager.Instance.GetCombatZone() + Vector2.one * 0.1f;
         var position = new Vector3(UnityEngine.Random.Range(-zone.x, zone.x), zone.y, 0f);
         // Read before Arrived decrements, so the alert shows only for the first member.
-        var arrivingAlone = group.Remaining == group.Count;
+        var firstArrival = group.Remaining == group.Count;
         try {
             var chosen = pool.Pick(UnityEngine.Random.value);
             spawn(spawner, chosen.Monster, chosen.Tier, position);
@@ -143,7 +143,7 @@ public sealed class Plugin : BaseUnityPlugin {
             Logger.LogError("Reinforcement interrupted. Native combat will settle surviving enemies. " + error);
             return;
         }
-        if (arrivingAlone) { ShowReinforcementAlert("Midnight", "arriving"); }
+        if (firstArrival) { ShowReinforcementAlert("Midnight", "arriving"); }
     }
 
     private void ShowReinforcementAlert(string title, string timing) {
