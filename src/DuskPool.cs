@@ -16,10 +16,10 @@ internal sealed class DuskPool {
         // Only waves below the current difficulty are eligible; the stored tier is the wave index
         // plus one.
         var highestAvailableTier = Math.Min(currentDifficulty, waves.Length);
-        for (var tier = 0; tier < highestAvailableTier; tier++) {
-            var monster = waves[tier]?.monster;
+        for (var wave = 0; wave < highestAvailableTier; wave++) {
+            var monster = waves[wave]?.monster;
             if (monster != null && !monster.IsBoss() && !monster.IsMiniBoss()) {
-                enemies.Add((monster, tier + 1));
+                enemies.Add((monster, wave + 1));
             }
         }
     }
@@ -31,11 +31,11 @@ internal sealed class DuskPool {
     /// picked half the time; roll 0.2 with three entries picks the first.
     /// </summary>
     internal (Monster Monster, int Tier) Pick(double roll) {
-        var tier = enemies.Count - 1;
-        while (tier > 0 && roll < 0.5) {
-            tier--;
+        var index = enemies.Count - 1;
+        while (index > 0 && roll < 0.5) {
+            index--;
             roll *= 2;
         }
-        return enemies[tier];
+        return enemies[index];
     }
 }
